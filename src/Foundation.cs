@@ -122,6 +122,8 @@ public static class Codes
     }
 }
 
+public enum Experience { Easy, Business, Pro, ProPlus }
+
 public sealed record LicenceAccess(Experience Maximum, string Description, bool Registered);
 
 public static class FeatureAccess

@@ -15,6 +15,12 @@ namespace VectorForms;
 
 public static class AutomationPaths
 {
+    /// <summary>
+    /// Default AI output folder until one is chosen; it lies inside Program.Root, so isolated
+    /// profiles keep their output apart.
+    /// </summary>
+    public static string LegacyFolder() => Path.Combine(Program.Root, "AI output");
+
     /// <summary>Reject linked path components, including symbolic links in the existing prefix of a file/folder.</summary>
     public static void CheckLinks(string p)
     {

@@ -208,6 +208,108 @@ namespace VectorForms
   private bool modesReady;
 
   /// <summary>
+  /// Builds the menu, the bars, the tabs, the canvas and the inspector, then shows the starting
+  /// document: the file given, else the invoice template, with an offer to reopen a recovery draft.
+  /// The starting template counts as saved, so it is neither drafted for recovery nor asked about.
+  /// </summary>
+  public MainWindow(string? file)
+  {
+   History = new History(); saved = System.Text.Json.JsonSerializer.Serialize(Doc, Store.Json); settings = DesktopSettings.Load(Program.Root); liveDocumentId = Guid.NewGuid().ToString("N");
+   Width = 1400; Height = 900; WindowStartupLocation = WindowStartupLocation.CenterScreen;
+   var root = new DockPanel(); Content = root;
+   var menu = new Menu(); DockPanel.SetDock(menu, Dock.Top); root.Children.Add(menu);
+   var fileMenu = Menu(menu, "File");
+   Item(fileMenu, "Open", Open); Item(fileMenu, "Save", () => Save()); Item(fileMenu, "Save as", () => Save(true)); Item(fileMenu, "Export PDF", () => _ = Export());
+   Item(fileMenu, "Check", Check); Item(fileMenu, "Preview and print", Preview); Item(fileMenu, "Exit", Close);
+   var edit = Menu(menu, "Edit"); Item(edit, "Undo", () => Undo(false)); Item(edit, "Redo", () => Undo(true));
+   InitialiseAiSwitch(menu);
+   // StartLive reads the remembered folder back from output-folder.txt.
+   var outputFolder = Menu(menu, "AI output folder…"); outputFolder.ToolTip = "Choose the folder where AI save and export_pdf requests write their files.";
+   outputFolder.Click += (_, _) => Safe(() =>
+   {
+    var choose = new OpenFolderDialog { Title = "Choose the AI output folder" }; if (choose.ShowDialog(this) != true) return;
+    AutomationPaths.CheckLinks(choose.FolderName); Directory.CreateDirectory(Path.Combine(Program.Root, "Automation"));
+    File.WriteAllText(Path.Combine(Program.Root, "Automation", "output-folder.txt"), choose.FolderName); LiveOutputFolder = choose.FolderName; SetStatus("AI output folder: " + LiveOutputFolder);
+   });
+   var bar = new DockPanel { Margin = new Thickness(8, 3, 8, 3) }; DockPanel.SetDock(bar, Dock.Bottom); root.Children.Add(bar);
+   cancel.Content = "Cancel"; cancel.Visibility = Visibility.Collapsed; cancel.Click += (_, _) => outputCancel?.Cancel(); progress.Width = 180; progress.Margin = new Thickness(8, 0, 8, 0);
+   DockPanel.SetDock(cancel, Dock.Right); DockPanel.SetDock(progress, Dock.Right); bar.Children.Add(cancel); bar.Children.Add(progress); bar.Children.Add(status);
+
+   var tabs = new TabControl();
+   var formTab = PanelTab(tabs, "Form");
+   Heading(formTab, "START FROM A TEMPLATE");
+   var specification = new TextBox { Text = "60 horizontal lines and 4 vertical lines", TextWrapping = TextWrapping.Wrap, ToolTip = "Specification for the custom grid template." };
+   var templates = new (string, Func<FormDocument>)[] { ("Invoice · blank / calculated", Templates.Invoice), ("Order form · four copies", Templates.Order), ("Stock count · 60-line grid", Templates.GridExample), ("Order book · eight named copies", Templates.CopySetExample), ("Quotation", BusinessTemplates.Quotation), ("Delivery note · two copies", BusinessTemplates.Delivery), ("Job sheet · two copies", BusinessTemplates.JobSheet), ("Custom grid · from the specification below", () => Templates.FromSpecification(specification.Text)) };
+   foreach (var (label, _) in templates) example.Items.Add(label);
+   example.SelectionChanged += (_, _) => { if (example.SelectedIndex >= 0) Safe(() => LoadDocument(PrepareExample(templates[example.SelectedIndex].Item2()), null)); };
+   formTab.Children.Add(example); formTab.Children.Add(specification);
+   Heading(formTab, "FORM DETAILS");
+   foreach (var (key, label) in new[] { ("Name", "Form name"), ("Code", "Form code"), ("Width", "Page width (mm)"), ("Height", "Page height (mm)"), ("Tax", "Tax (%)") }) Field(formTab, form, key, label, "");
+   filled.Content = "Filled: show item amounts and calculated totals"; formTab.Children.Add(filled);
+   Button(formTab, "Apply form details", ApplyForm, "Validate and apply the name, code, page size, tax and filled amounts as one Undo step.");
+   Button(formTab, "Add identification at top", () => AddIdentity(false), "Add a {code} · {form} · No. {number} text object near the top.");
+   Button(formTab, "Add identification at bottom", () => AddIdentity(true), "Add a {code} · {form} · No. {number} text object near the bottom.");
+   Button(formTab, "Add logo / overlay…", Logo, "Place a PNG, JPEG or BMP image, keeping its proportions.");
+   Heading(formTab, "GRID OF LINES");
+   foreach (var (key, label, value) in new[] { ("Horizontal", "Horizontal lines (including boundaries)", "10"), ("Vertical", "Vertical lines (including boundaries)", "4"), ("Left", "Grid left (mm)", "15"), ("Top", "Grid top (mm)", "60"), ("Width", "Grid width (mm)", "180"), ("Height", "Grid height (mm)", "140") }) Field(formTab, grid, key, label, value);
+   Button(formTab, "Add grid", () => Commit(d => d.Elements.AddRange(Templates.Grid(Int(grid, "Horizontal"), Int(grid, "Vertical"), Num(grid, "Left"), Num(grid, "Top"), Num(grid, "Width"), Num(grid, "Height")))), "Add evenly spaced lines as one Undo step.");
+   var numbering = PanelTab(tabs, "Numbering");
+   Heading(numbering, "NUMBER SEQUENCE");
+   foreach (var (key, label) in new[] { ("Start", "Start number"), ("End", "End number (optional)"), ("Count", "Distinct form numbers"), ("Repeat", "Copies of each number"), ("Digits", "Minimum digits / leading zeros"), ("Step", "Increment"), ("Skip", "Skipped numbers (comma separated)"), ("Prefix", "Prefix"), ("Suffix", "Suffix"), ("Columns", "Forms across each sheet"), ("Rows", "Forms down each sheet") }) Field(numbering, seq, key, label, "");
+   descending.Content = "Count down"; down.Content = "Fill each column first (down, then across)"; numbering.Children.Add(descending); numbering.Children.Add(down);
+   Button(numbering, "Apply numbering", ApplySequence, "Validate and apply the numbering and sheet layout as one Undo step.");
+   Button(numbering, "Continue numbering…", Continue, "Start the next run after the last number of this one.");
+   Button(numbering, "Use unregistered numbering…", UseUnregisteredNumbering, "Adapt an older or custom-numbered project to plain numbers 1–100.");
+   allowance.TextWrapping = summary.TextWrapping = TextWrapping.Wrap; allowance.Margin = summary.Margin = new Thickness(2, 10, 2, 4); numbering.Children.Add(allowance); numbering.Children.Add(summary);
+   var data = PanelTab(tabs, "Data");
+   Heading(data, "LINE ITEMS");
+   Button(data, "Edit items…", Items, "Edit line item numbers, descriptions, quantities and rates.");
+   Button(data, "Import items CSV…", ImportCsv, "Replace the line items from a Number,Description,Quantity,Rate CSV after a preview.");
+   Button(data, "Export items CSV…", ExportCsv, "Save the line items as CSV.");
+   copyNames.AcceptsReturn = true; copyNames.MinHeight = 150; copyNames.ToolTip = "One copy name per line, in print order."; copyPreview.ToolTip = "Choose which named copy the canvas previews.";
+   BuildCopies(tabs);
+   cropMarks.Content = "Crop marks"; registrationMarks.Content = "Registration marks"; jobSlug.Content = "Job slug"; cutStack.Content = "Cut and stack ordering"; snapObjects.Content = "Snap moves to whole millimetres"; useRecords.Content = "Use business records";
+   foreach (var mode in Enum.GetValues<Experience>()) experienceChoice.Items.Add(FeatureAccess.Label(mode));
+   experienceChoice.SelectedIndex = 0; experienceChoice.MinWidth = 110;
+   BuildWorkflows(tabs, root, menu);
+   var help = Menu(menu, "Help"); Item(help, "Help / F1", Help);
+   var developer = Menu(help, "Developer API & integrations");
+   Item(developer, "API reference", () => Guide("API.txt", "Developer API reference")); Item(developer, "Tool schemas (JSON)", () => Guide("API-TOOLS.json", "API tool schemas")); Item(developer, "Desktop AI prompt examples", () => Guide("AI-PROMPTS.txt", "Desktop AI prompt examples"));
+   Item(help, "Registration & trials", () => Tell(FeatureAccess.Current().Description + "\n\n" + allowance.Text)); Item(help, "Send feedback…", Feedback);
+   AddWebsiteIcon(root);
+
+   var body = new Grid();
+   foreach (var width in new[] { new GridLength(370), new GridLength(5), new GridLength(1, GridUnitType.Star), new GridLength(5), GridLength.Auto }) body.ColumnDefinitions.Add(new ColumnDefinition { Width = width });
+   body.Children.Add(tabs);
+   foreach (int column in new[] { 1, 3 }) { var splitter = new GridSplitter { Width = 5, HorizontalAlignment = HorizontalAlignment.Stretch, Background = Colour("#BCCDD9") }; Grid.SetColumn(splitter, column); body.Children.Add(splitter); }
+   var canvas = new DockPanel(); Grid.SetColumn(canvas, 2); body.Children.Add(canvas);
+   var tools = new WrapPanel { Margin = new Thickness(6) }; DockPanel.SetDock(tools, Dock.Top); canvas.Children.Add(tools);
+   foreach (var name in new[] { "Select", "Line", "Box", "Text" }) tool.Items.Add(name);
+   tool.SelectedIndex = 0; tool.MinWidth = 90; tool.ToolTip = "Select moves and resizes; Line and Box are drawn by dragging; Text is placed by clicking.";
+   zoom.Minimum = .5; zoom.Maximum = 3; zoom.Value = 1; zoom.Width = 180; zoom.ToolTip = "Zoom"; zoom.Margin = new Thickness(12, 4, 0, 0);
+   zoom.ValueChanged += (_, _) => { page.LayoutTransform = new ScaleTransform(zoom.Value, zoom.Value); Draw(); };
+   tools.Children.Add(new TextBlock { Text = "Tool  ", VerticalAlignment = VerticalAlignment.Center }); tools.Children.Add(tool); tools.Children.Add(zoom);
+   page.Margin = new Thickness(20); page.Focusable = true;
+   canvas.Children.Add(new ScrollViewer { Content = page, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Background = Colour("#D5DEE6") });
+   page.MouseLeftButtonDown += PointerDown; page.MouseMove += PointerMove; page.MouseLeftButtonUp += PointerUp;
+   BuildInspector(body); Context(page); Context(objects);
+   root.Children.Add(body);
+
+   KeyDown += (_, e) => { if (e.Key == Key.F1) Safe(Help); else if (e.Key == Key.Escape) CancelSelectionGesture(); else if (e.Key == Key.Delete && Keyboard.FocusedElement is not TextBox) Safe(DeleteSelection); };
+   // A failed save while closing keeps the window open.
+   Closing += (_, e) => { e.Cancel = true; Safe(() => e.Cancel = !CanLeave()); };
+   Closed += (_, _) => StopLive();
+   recovery.Interval = TimeSpan.FromMinutes(1);
+   recovery.Tick += (_, _) => { try { if (Dirty) { Directory.CreateDirectory(Path.GetDirectoryName(Recovery)!); Store.Save(Recovery, Doc); } } catch (Exception exception) { SetStatus("Recovery draft not saved: " + exception.Message); } };
+   recovery.Start();
+   renew.Interval = TimeSpan.FromHours(6); renew.Tick += (_, _) => _ = Renew(); renew.Start(); _ = Renew();
+   Refresh(); InitialiseModes(); RestoreAiAutomation();
+   if (file != null) Safe(() => LoadDocument(Store.Read(file), file));
+   else if (File.Exists(Recovery))
+    Safe(() => { if (ReviewInteraction.Show(this, "An unsaved draft was recovered from the last session. Open it? No discards it.", "Recovered draft", MessageBoxButton.YesNo) == MessageBoxResult.Yes) LoadDocument(Store.Read(Recovery), null); else File.Delete(Recovery); });
+  }
+
+  /// <summary>
   /// Adds the AI switch and connection menu items and docks the AI status line. Content must
   /// already be a DockPanel, because the cast below throws otherwise.
   /// </summary>

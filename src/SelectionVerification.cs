@@ -147,7 +147,7 @@ public static class SelectionVerification
         Require(w.SelectedObjects.Count == 3, "PDF export does not disturb selection");
         // A lone zero-width line dragged by its SE handle from bottom 40 to 70 on a 210 by 297
         // page doubles its height to 60, and its zero width must not produce a non-finite scale.
-        var tiny = SelectionGeometry.Resize(new(new() { Kind = "Line", X = 10, Y = 10, W = 0, H = 30 }), "SE", new(10, 70), 210, 297)[0];
+        var tiny = SelectionGeometry.Resize([new() { Kind = "Line", X = 10, Y = 10, W = 0, H = 30 }], "SE", new(10, 70), 210, 297)[0];
         Require(Near(tiny.W, 0) && Near(tiny.H, 60) && double.IsFinite(tiny.FontSize), "zero-width line can resize without invalid arithmetic");
         // Reached only when every Require passed, so the list holds one PASS entry per check.
         return checks;

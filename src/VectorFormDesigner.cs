@@ -35,10 +35,10 @@ public sealed class FormDocument
     public double Height { get; set; } = 297;
     public bool Filled { get; set; }
     public decimal TaxPercent { get; set; } = 15;
-    public List<string> CopyNames { get; set; } = ["Customer copy", "Accounts copy", "Shop copy"];
+    public List<string> CopyNames { get; set; } = ["Customer copy", "Delivery copy", "Sales copy", "Accounts copy", "Office copy", "Warehouse copy", "Signed copy", "Archive copy"];
     /// <summary>
-    /// An index outside the list falls back to a generated name: with the three default names,
-    /// index 3 gives "Copy 4".
+    /// An index outside the list falls back to a generated name: with the eight default names,
+    /// index 8 gives "Copy 9".
     /// </summary>
     public string CopyName(int index) => index < 0 || index >= CopyNames.Count ? $"Copy {index + 1}" : CopyNames[index];
     /// <summary>
@@ -77,8 +77,8 @@ public sealed class FormDocument
     public double MarkStroke { get; set; } = .25;
     public double MultiUpMargin { get; set; } = 10;
     public double Gutter { get; set; } = 2;
-    public double SheetWidth { get; set; }
-    public double SheetHeight { get; set; }
+    public double SheetWidth { get; set; } = 210;
+    public double SheetHeight { get; set; } = 297;
     public bool UseRecords { get; set; }
     public List<string> RecordHeaders { get; set; } = [];
     public List<Dictionary<string, string>> Records { get; set; } = [];
@@ -129,7 +129,7 @@ public sealed class FormDocument
         .Replace("{tax}", Filled ? Tax.ToString("F2", CultureInfo.InvariantCulture) : "________")
         .Replace("{total}", Filled ? Total.ToString("F2", CultureInfo.InvariantCulture) : "________");
 }
-public static class Store
+public static class FormStore
 {
     public static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     /// <summary>

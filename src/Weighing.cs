@@ -31,7 +31,7 @@ public static class ReleaseVerification
         }
         foreach(var (name, doc) in new[]{("Delivery-note",BusinessTemplates.Delivery()),("Quotation",BusinessTemplates.Quotation()),("Job-sheet",BusinessTemplates.JobSheet())}) {
             doc.Validate(); Assert(Layout.Findings(doc).Count==0, name + " has no text/geometry findings");
-            OutputPolicy.Validate(doc); Assert(true, name + " works within free numbering allowance");
+            OutputPolicy.Validate(doc,false); Assert(true, name + " works within free numbering allowance");
             // The round trip is judged only by the element count of the reloaded document.
             string file=Path.Combine(folder,name+".vform"); Store.Save(file,doc); Assert(Store.Read(file).Elements.Count==doc.Elements.Count, name + " editable project round trip");
             Layout.Pdf(Path.Combine(folder,name+".pdf"),doc); string shipped=Path.Combine(AppContext.BaseDirectory,"Examples",name+".vform");
