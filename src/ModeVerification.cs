@@ -215,7 +215,7 @@ public static class ModeVerification
         w.SetUsageMode(Experience.Easy,false);Capture(w,Path.Combine(folder,"public-mode-easy.png"));
         w.SetUsageMode(Experience.ProPlus,true);Capture(w,Path.Combine(folder,"public-mode-proplus.png"));
         // Finds the icon button by its automation name and compares its Tag with a fixed address.
-        Check((Find<Button>(w).Single(b=>AutomationProperties.GetName(b)=="Bradelin website")).Tag?.ToString()=="https://bradelin.example/software/",
+        Check((Find<Button>(w).Single(b=>AutomationProperties.GetName(b)=="Bradelin website")).Tag?.ToString()=="https://bradelin.co.uk/software/",
             "program icon has the correct Bradelin website link");
         Check(File.Exists(Path.Combine(Program.Root,"Settings","usage-mode.json")),"explicit startup mode preference is saved separately from the document");
 
@@ -237,14 +237,13 @@ public static class ModeVerification
     }
 
     /// <summary>
-    /// Walks the visual tree depth first and still descends into matches, so nested controls of the
-    /// same type are returned too. Only realized visual children are reached.
+    /// Walks the logical tree depth first and still descends into matches, so nested controls of the
+    /// same type are returned too, including those on tabs that are not selected.
     /// </summary>
     static IEnumerable<T> Find<T>(DependencyObject root) where T:DependencyObject
     {
-        for(var i=0;i<VisualTreeHelper.GetChildrenCount(root);i++)
+        foreach(var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
         {
-            var child=VisualTreeHelper.GetChild(root,i);
             if(child is T typed)yield return typed;
             foreach(var descendant in Find<T>(child))yield return descendant;
         }
