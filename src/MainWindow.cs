@@ -117,8 +117,8 @@ namespace VectorForms
   /// </summary>
   private string selected = "";
   /// <summary>
-  /// JSON of the document at the last save or load; Dirty compares against it. A document without a
-  /// source file stores an empty string, so it always counts as unsaved.
+  /// JSON of the document at the last save or load; Dirty compares against it. A document loaded
+  /// without a source file stores an empty string, so it always counts as unsaved.
   /// </summary>
   private string saved = "";
   /// <summary>
