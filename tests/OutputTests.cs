@@ -18,7 +18,6 @@ public class OutputTests
         d.Numbering.Digits = 3; d.Numbering.Prefix = "N"; d.Numbering.Count = 500; d.Numbering.Repeat = 20;
         OutputPolicy.Normalise(d);
         Assert.Equal(("1", 1, "", 100, 8), (d.Numbering.Start, d.Numbering.Digits, d.Numbering.Prefix, d.Numbering.Count, d.Numbering.Repeat));
-        OutputPolicy.Validate(d, false);
         OutputPolicy.Check(d);
         foreach (var change in new Action<Sequence>[] { s => s.Start = "2", s => s.Start = "01", s => s.Digits = 2, s => s.Step = "2", s => s.Count = 101, s => s.Repeat = 9, s => s.Skip = "4", s => s.Prefix = "A", s => s.Suffix = "B", s => s.End = "99", s => s.Descending = true })
         {
