@@ -29,7 +29,20 @@ public static class Layout
 		if (fonts)
 			return;
 		PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+		PdfSharp.Fonts.GlobalFontSettings.FontResolver = new InstalledFonts();
 		fonts = true;
+	}
+	/// <summary>
+	/// Hands PDFsharp the font file that WPF draws the canvas with, so every installed family is
+	/// measured and embedded as shown. The face name is the file's path; a face WPF cannot find is
+	/// left to the Windows resolver.
+	/// </summary>
+	sealed class InstalledFonts : PdfSharp.Fonts.IFontResolver
+	{
+		public PdfSharp.Fonts.FontResolverInfo? ResolveTypeface(string family, bool bold, bool italic) =>
+			new Typeface(new FontFamily(family), italic ? FontStyles.Italic : FontStyles.Normal, bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal).TryGetGlyphTypeface(out var face)
+				? new(face.FontUri.LocalPath, face.StyleSimulations.HasFlag(StyleSimulations.BoldSimulation), face.StyleSimulations.HasFlag(StyleSimulations.ItalicSimulation)) : null;
+		public byte[]? GetFont(string face) => File.ReadAllBytes(face);
 	}
 	/// <summary>
 	/// Wraps the sequence in an otherwise default document, so only numbering settings affect the
