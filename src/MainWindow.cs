@@ -241,7 +241,9 @@ namespace VectorForms
    var specification = new TextBox { Text = "60 horizontal lines and 4 vertical lines", TextWrapping = TextWrapping.Wrap, ToolTip = "Specification for the custom grid template." };
    var templates = new (string, Func<FormDocument>)[] { ("Invoice · blank / calculated", Templates.Invoice), ("Order form · four copies", Templates.Order), ("Stock count · 60-line grid", Templates.GridExample), ("Order book · eight named copies", Templates.CopySetExample), ("Quotation", BusinessTemplates.Quotation), ("Delivery note · two copies", BusinessTemplates.Delivery), ("Job sheet · two copies", BusinessTemplates.JobSheet), ("Custom grid · from the specification below", () => Templates.FromSpecification(specification.Text)) };
    foreach (var (label, _) in templates) example.Items.Add(label);
-   example.SelectionChanged += (_, _) => { if (example.SelectedIndex >= 0) Safe(() => LoadDocument(PrepareExample(templates[example.SelectedIndex].Item2()), null)); };
+   // The picker clears after each choice, so choosing the same template again loads it again and
+   // a refused or cancelled choice is not left showing.
+   example.SelectionChanged += (_, _) => { if (example.SelectedIndex < 0) return; var chosen = templates[example.SelectedIndex].Item2; Dispatcher.InvokeAsync(() => example.SelectedIndex = -1); Safe(() => LoadDocument(PrepareExample(chosen()), null)); };
    formTab.Children.Add(example); formTab.Children.Add(specification);
    Heading(formTab, "FORM DETAILS");
    foreach (var (key, label) in new[] { ("Name", "Form name"), ("Code", "Form code"), ("Width", "Page width (mm)"), ("Height", "Page height (mm)"), ("Tax", "Tax (%)") }) Field(formTab, form, key, label, "");
@@ -304,7 +306,7 @@ namespace VectorForms
    recovery.Start();
    renew.Interval = TimeSpan.FromHours(6); renew.Tick += (_, _) => _ = Renew(); renew.Start(); _ = Renew();
    Refresh(); InitialiseModes(); RestoreAiAutomation();
-   if (file != null) Safe(() => LoadDocument(Store.Read(file), file));
+   if (file != null) Safe(() => LoadDocument(Store.Read(file), Path.GetFullPath(file)));
    else if (File.Exists(Recovery))
     Safe(() => { if (ReviewInteraction.Show(this, "An unsaved draft was recovered from the last session. Open it? No discards it.", "Recovered draft", MessageBoxButton.YesNo) == MessageBoxResult.Yes) LoadDocument(Store.Read(Recovery), null); else File.Delete(Recovery); });
   }
@@ -1042,9 +1044,9 @@ namespace VectorForms
   private void Items()
   {
    var t = new DataTable(); foreach (var c in new[] { "Number", "Description", "Quantity", "Rate" }) t.Columns.Add(c);
-   // The grid always shows 14 rows; existing items fill the first rows and the rest are
-   // placeholders numbered 001, 002 and so on, with quantity 0.
-   for (int i = 0; i < 14; i++) { var item = i < Doc.Items.Count ? Doc.Items[i] : new Item { Number = (i + 1).ToString("D3"), Quantity = 0 }; t.Rows.Add(item.Number, item.Description, item.Quantity.ToString(CultureInfo.InvariantCulture), item.Rate.ToString(CultureInfo.InvariantCulture)); }
+   // The grid shows every existing item and at least 14 rows; the rest are placeholders numbered
+   // 001, 002 and so on, with quantity 0.
+   for (int i = 0; i < Math.Max(14, Doc.Items.Count); i++) { var item = i < Doc.Items.Count ? Doc.Items[i] : new Item { Number = (i + 1).ToString("D3"), Quantity = 0 }; t.Rows.Add(item.Number, item.Description, item.Quantity.ToString(CultureInfo.InvariantCulture), item.Rate.ToString(CultureInfo.InvariantCulture)); }
     ReviewInteraction.EditGrid(this, "Line items · quantities, rates and totals", t, table =>
    {
     var items = new List<Item>();
@@ -1393,7 +1395,7 @@ namespace VectorForms
   }
   internal void FinishSelectionGesture(Point p)
   {
-   if(gesture.Length==0)return;
+   if(gesture.Length==0){page.ReleaseMouseCapture();return;}
    string operation=gesture;
    try
    {
