@@ -18,9 +18,10 @@ public static class LiveCommand
 {
     public static int Run(string[] args)
     {
-        object reply; int status = 0;
+        object reply; int status = 0; string? result = null;
         try
         {
+            result = Value("--result-file");
             if (args.Contains("--live-tools"))
                 reply = new { ok = true, application = "Vector Form Designer", tools = LiveSchemas.All() };
             else
@@ -44,7 +45,7 @@ public static class LiveCommand
         // shape.
         string json = JsonSerializer.Serialize(reply, Store.Json);
         // A relative result path is resolved against the current directory before writing.
-        if (Value("--result-file") is { } result) SysIO.File.WriteAllText(SysIO.Path.GetFullPath(result), json);
+        if (result is not null) SysIO.File.WriteAllText(SysIO.Path.GetFullPath(result), json);
         else using (var stream = new SysIO.StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }) stream.WriteLine(json);
         return status;
 

@@ -104,8 +104,8 @@ public sealed class LiveHost : IDisposable
     {
         while (!stop.IsCancellationRequested)
         {
-            // A failed read, write or connection drops only that client, and the loop then creates
-            // a fresh pipe; the loop ends only on cancellation or after Dispose.
+            // A failed or timed-out read, write or connection drops only that client, and the loop
+            // then creates a fresh pipe; the loop ends only when the host is stopped or disposed.
             try
             {
                 // The server allows one instance and only the current user, and a new server is
@@ -143,7 +143,7 @@ public sealed class LiveHost : IDisposable
                 catch (Exception e) { result = new { ok = false, error = e.Message }; }
                 await Wire.Write(pipe, JsonSerializer.SerializeToUtf8Bytes(result, Store.Json), linked.Token);
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) when (stop.IsCancellationRequested) { break; }
             catch (Exception) { if (stop.IsCancellationRequested) break; }
             finally { waiting = null; }
         }
@@ -244,15 +244,15 @@ public static class LiveClient
                     "ping" => new { },
                     "tools/list" => new { tools = LiveSchemas.All() },
                     "tools/call" => Tool(session, root.GetProperty("params")),
-                    _ => throw new InvalidOperationException("Unsupported method.")
+                    _ => throw new NotSupportedException("Unsupported method.")
                 };
                 output.WriteLine(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, result }));
             }
             catch (Exception e)
             {
-                // Every failure, including an unknown method, is answered with code -32602, and id
-                // stays null if the failure came before the id was read.
-                output.WriteLine(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, error = new { code = -32602, message = e.Message } }));
+                // A line that is not JSON is answered with -32700, an unknown method with -32601 and
+                // every other failure with -32602; id stays null if the failure came before it was read.
+                output.WriteLine(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, error = new { code = e switch { JsonException => -32700, NotSupportedException => -32601, _ => -32602 }, message = e.Message } }));
             }
         }
         return 0;

@@ -22,6 +22,13 @@ public class AutomationTests
         Assert.Equal((host.Instance, 64), (session.Instance, session.Token.Length));
         File.WriteAllText(profile.PathOf("wrong.json"), JsonSerializer.Serialize(session with { Token = new string('0', 64) }));
         Assert.Equal("Invalid live session. Reconnect through the app.", (await Assert.ThrowsAsync<InvalidOperationException>(() => LiveClient.CallAsync(profile.PathOf("wrong.json"), "inspect", Arguments(new { value = 1 })))).Message);
+        // A client that sends nothing is dropped when its 90 seconds run out, and the next one is served.
+        using (var silent = new System.IO.Pipes.NamedPipeClientStream(".", session.Pipe, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous))
+        {
+            await silent.ConnectAsync(5000);
+            Assert.Equal(0, await silent.ReadAsync(new byte[1]));
+        }
+        Assert.Equal(8, (await LiveClient.CallAsync(LiveHost.SessionPath, "inspect", Arguments(new { value = 7 }))).GetProperty("value").GetInt32());
         File.Delete(Path.Combine(Program.Root, "mcp.enabled"));
         Assert.Equal("MCP access is disabled in the editor.", (await Assert.ThrowsAsync<InvalidOperationException>(() => LiveClient.CallAsync(LiveHost.SessionPath, "inspect", Arguments(new { value = 1 })))).Message);
     }
