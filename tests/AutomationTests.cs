@@ -3,6 +3,7 @@
  * callback stands for the window), the --live-call and --live-tools command, the separate-workspace
  * session behind --mcp --workspace, output paths and the AI client setup.
  */
+using System.IO.Pipes;
 using System.Text;
 
 public class AutomationTests
@@ -23,7 +24,7 @@ public class AutomationTests
         File.WriteAllText(profile.PathOf("wrong.json"), JsonSerializer.Serialize(session with { Token = new string('0', 64) }));
         Assert.Equal("Invalid live session. Reconnect through the app.", (await Assert.ThrowsAsync<InvalidOperationException>(() => LiveClient.CallAsync(profile.PathOf("wrong.json"), "inspect", Arguments(new { value = 1 })))).Message);
         // A client that sends nothing is dropped when its 90 seconds run out, and the next one is served.
-        using (var silent = new System.IO.Pipes.NamedPipeClientStream(".", session.Pipe, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous))
+        using (var silent = new NamedPipeClientStream(".", session.Pipe, PipeDirection.InOut, PipeOptions.Asynchronous))
         {
             await silent.ConnectAsync(5000);
             Assert.Equal(0, await silent.ReadAsync(new byte[1]));
