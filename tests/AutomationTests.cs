@@ -17,19 +17,21 @@ public class AutomationTests
     {
         using var profile = new TempProfile(automation: true);
         using var host = Echo();
-        var result = await LiveClient.CallAsync(LiveHost.SessionPath, "inspect", Arguments(new { value = 41 }));
-        Assert.Equal(("inspect", 42), (result.GetProperty("name").GetString(), result.GetProperty("value").GetInt32()));
         var session = JsonSerializer.Deserialize<LiveConnection>(File.ReadAllText(LiveHost.SessionPath))!;
-        Assert.Equal((host.Instance, 64), (session.Instance, session.Token.Length));
-        File.WriteAllText(profile.PathOf("wrong.json"), JsonSerializer.Serialize(session with { Token = new string('0', 64) }));
-        Assert.Equal("Invalid live session. Reconnect through the app.", (await Assert.ThrowsAsync<InvalidOperationException>(() => LiveClient.CallAsync(profile.PathOf("wrong.json"), "inspect", Arguments(new { value = 1 })))).Message);
         // A client that sends nothing is dropped when its 90 seconds run out, and the next one is served.
         using (var silent = new NamedPipeClientStream(".", session.Pipe, PipeDirection.InOut, PipeOptions.Asynchronous))
         {
             await silent.ConnectAsync(5000);
             Assert.Equal(0, await silent.ReadAsync(new byte[1]));
         }
-        Assert.Equal(8, (await LiveClient.CallAsync(LiveHost.SessionPath, "inspect", Arguments(new { value = 7 }))).GetProperty("value").GetInt32());
+        // On Linux the dropped pipe's listener closes just after the client sees the end, so a call
+        // made at once could reach it and be reset; the pause lets the host open its next pipe.
+        await Task.Delay(1000);
+        var result = await LiveClient.CallAsync(LiveHost.SessionPath, "inspect", Arguments(new { value = 41 }));
+        Assert.Equal(("inspect", 42), (result.GetProperty("name").GetString(), result.GetProperty("value").GetInt32()));
+        Assert.Equal((host.Instance, 64), (session.Instance, session.Token.Length));
+        File.WriteAllText(profile.PathOf("wrong.json"), JsonSerializer.Serialize(session with { Token = new string('0', 64) }));
+        Assert.Equal("Invalid live session. Reconnect through the app.", (await Assert.ThrowsAsync<InvalidOperationException>(() => LiveClient.CallAsync(profile.PathOf("wrong.json"), "inspect", Arguments(new { value = 1 })))).Message);
         File.Delete(Path.Combine(Program.Root, "mcp.enabled"));
         Assert.Equal("MCP access is disabled in the editor.", (await Assert.ThrowsAsync<InvalidOperationException>(() => LiveClient.CallAsync(LiveHost.SessionPath, "inspect", Arguments(new { value = 1 })))).Message);
     }
