@@ -57,7 +57,7 @@ public sealed class AutomationSession
         if (!File.Exists(Path.Combine(Program.Root, "mcp.enabled"))) throw new InvalidOperationException("MCP access is disabled. Enable it in Automation / MCP.");
         if (name == "inspect") return new
         {
-            application = "Vector Form Designer", version = "0.6.1", revision = history.Revision, workspace = root,
+            application = "Vector Form Designer", version = Program.Version, revision = history.Revision, workspace = root,
             controls = "separate workspace; not the open GUI document", document = history.Document, findings = Layout.Findings(history.Document)
         };
         // GetInt64 throws on a non-number, which surfaces as a tool error just like a stale

@@ -115,7 +115,7 @@ public static class LiveVerification
 
                 var init = await S("initialize", new { protocolVersion = "2024-11-05", capabilities = new { }, clientInfo = new { name = "live-verifier", version = "1" } });
                 // Checks that the proxy answers initialize with its server version string.
-                Assert(init.GetProperty("serverInfo").GetProperty("version").GetString() == "0.6.1", "real stdio proxy initializes");
+                Assert(init.GetProperty("serverInfo").GetProperty("version").GetString() == Program.Version, "real stdio proxy initializes");
                 var tools = await S("tools/list");
                 Assert(tools.GetProperty("tools").GetArrayLength() == 11, "eleven implemented live tools advertised");
 

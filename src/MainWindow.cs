@@ -537,7 +537,7 @@ namespace VectorForms
   public object HandleLiveRequest(string name, JsonElement args)
   {
    if (name == "connection_check")
-    return Dispatcher.Invoke(() => { if (liveHost is null || !File.Exists(Path.Combine(Program.Root, "mcp.enabled"))) throw new InvalidOperationException("AI automation is off."); return new { application = "Vector Form Designer", version = "0.6.1", status = "Local transport verified; this does not prove your chat is connected", instance = LiveInstance, revision = History.Revision }; });
+    return Dispatcher.Invoke(() => { if (liveHost is null || !File.Exists(Path.Combine(Program.Root, "mcp.enabled"))) throw new InvalidOperationException("AI automation is off."); return new { application = "Vector Form Designer", version = Program.Version, status = "Local transport verified; this does not prove your chat is connected", instance = LiveInstance, revision = History.Revision }; });
    if (name=="validate")
    {
     // The document is cloned on the UI thread, and the findings are computed on a worker thread,
@@ -573,7 +573,7 @@ namespace VectorForms
    UpdateLiveStatus();
    // inspect needs no instance or revision. Its reply supplies the instance and revision that
    // later tools must echo back, plus a clone of the whole document.
-   if (name == "inspect") return new { application = "Vector Form Designer", version = "0.6.1", apiVersion = 1, mode = "live-editor", instance = LiveInstance, documentId = liveDocumentId, revision = History.Revision, filePath = path, dirty = Dirty, activePageIndex = Doc.EditorPage, selectedIds = selection.ToArray(), outputFolder = LiveOutputFolder, pendingDraft = PendingLiveDraft(), busy, licence = FeatureAccess.Current().Description, document = Store.Clone(Doc) };
+   if (name == "inspect") return new { application = "Vector Form Designer", version = Program.Version, apiVersion = 1, mode = "live-editor", instance = LiveInstance, documentId = liveDocumentId, revision = History.Revision, filePath = path, dirty = Dirty, activePageIndex = Doc.EditorPage, selectedIds = selection.ToArray(), outputFolder = LiveOutputFolder, pendingDraft = PendingLiveDraft(), busy, licence = FeatureAccess.Current().Description, document = Store.Clone(Doc) };
    RequireLive(args);
    // The current page index is captured before the edit, so replace_document can keep the user on
    // the same page.
@@ -847,7 +847,7 @@ namespace VectorForms
     summary.Text = $"{actual.Count / n.Repeat:N0} distinct forms × {n.Repeat} copies = {actual.Count:N0} form copies\n{Layout.Slots(Doc).Max(slot => slot.Sheet) + 1} output sheets · {Doc.PageCount} design pages · scale {scale:P1}\n" +
      string.Join(", ", actual.Take(12)) + (actual.Count > 12 ? " …" : "");
     // The title gains a trailing "*" while the document differs from its saved snapshot.
-    Title = "Vector Form Designer 0.6.1 · " + Doc.Name + (Dirty ? " *" : "");
+    Title = "Vector Form Designer " + Program.Version + " · " + Doc.Name + (Dirty ? " *" : "");
     RefreshCopies();
     RefreshWorkflows();
     Properties(); Draw();
@@ -1084,7 +1084,7 @@ namespace VectorForms
   private void Feedback() => DesktopFeedback.Show(
    this,
    "Vector Form Designer",
-   "0.6.1",
+   Program.Version,
    Path.Combine(Program.Root, "Feedback"));
   private void Help() => Guide("HELP.txt", "Operator manual (English fallback)");
   private void Guide(string filename, string title)

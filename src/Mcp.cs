@@ -26,7 +26,7 @@ public static class Mcp
             // Lines without an id are notifications and get no reply; the id is cloned because the
             // parsed document is disposed when the block ends.
             try { if(line.Length>48*1024*1024)throw new InvalidDataException("Request exceeds 48 MB.");using var req = JsonDocument.Parse(line); var root = req.RootElement; if(!root.TryGetProperty("id",out var idElement))continue; id=idElement.Clone(); var method=root.GetProperty("method").GetString();
-                object result = method switch { "initialize"=>new {protocolVersion="2024-11-05",capabilities=new{tools=new { }},serverInfo=new{name="vector-form-designer",version="0.6.1"}}, "ping"=>new{}, "tools/list"=>new{tools=Schemas()}, "tools/call"=>ToolResult(session,root.GetProperty("params")), _=>throw new NotSupportedException("Unsupported method.")};
+                object result = method switch { "initialize"=>new {protocolVersion="2024-11-05",capabilities=new{tools=new { }},serverInfo=new{name="vector-form-designer",version=Program.Version}}, "ping"=>new{}, "tools/list"=>new{tools=Schemas()}, "tools/call"=>ToolResult(session,root.GetProperty("params")), _=>throw new NotSupportedException("Unsupported method.")};
                 output.WriteLine(JsonSerializer.Serialize(new{jsonrpc="2.0",id,result})); }
             catch (Exception ex) { output.WriteLine(JsonSerializer.Serialize(new{jsonrpc="2.0",id,error=new{code=ex switch{JsonException=>-32700,NotSupportedException=>-32601,_=>-32602},message=ex.Message}})); }
         }
