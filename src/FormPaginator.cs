@@ -17,7 +17,7 @@ public sealed class FormPaginator:System.Windows.Documents.DocumentPaginator{pri
 /// Sheets are zero-based and the dialog's range is one-based, hence n+1; for example PageFrom 2 and
 /// PageTo 3 keep sheets 1 and 2.
 /// </summary>
-public FormPaginator(FormDocument doc,PrintDialog print,double x,double y){this.doc=Store.Clone(doc);slots=Layout.Slots(doc);PageSize=new Size(doc.SheetWidth*3.7795275590551185,doc.SheetHeight*3.7795275590551185);int maxSheet=slots.Max(s=>s.Sheet)+1;pages=Enumerable.Range(0,maxSheet).Where(n=>print.PageRangeSelection!=PageRangeSelection.UserPages||((n+1>=print.PageRange.PageFrom)&&!(n+1>print.PageRange.PageTo))).ToList();originX=x;originY=y;}
+public FormPaginator(FormDocument doc,PrintDialog print,double x,double y){this.doc=Store.Clone(doc);slots=Layout.Slots(doc);PageSize=new Size(doc.SheetWidth*Layout.Dip,doc.SheetHeight*Layout.Dip);int maxSheet=slots.Max(s=>s.Sheet)+1;pages=Enumerable.Range(0,maxSheet).Where(n=>print.PageRangeSelection!=PageRangeSelection.UserPages||((n+1>=print.PageRange.PageFrom)&&!(n+1>print.PageRange.PageTo))).ToList();originX=x;originY=y;}
 public override bool IsPageCountValid=>true;public override int PageCount=>pages.Count;public override Size PageSize{get;set;}=new Size(793.7007874015749,1122.5196850393702);public override System.Windows.Documents.IDocumentPaginatorSource Source=>null!;
 /// <summary>
 /// pageNumber indexes the filtered pages list rather than the sheet, so page 0 is sheet 1 in that

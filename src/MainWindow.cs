@@ -965,7 +965,7 @@ namespace VectorForms
    // Line height is taken as 1.2 × font size and compared with the frame height converted from mm
    // to points (72/25.4). A 10 mm frame is 28.35 pt: two lines at 10 pt need 24 pt and fit, three
    // lines need 36 pt and do not.
-   bool Fits() { for(int c=0;c<d.Numbering.Repeat;c++){var m=Layout.Form(d,number,1,c,d.EditorPage,PreviewRecord).First(x=>x.Id==selected);if(Layout.Lines(m).Count*m.FontSize*1.2>m.H*2.834645669291339)return false;}return true; }
+   bool Fits() { for(int c=0;c<d.Numbering.Repeat;c++){var m=Layout.Form(d,number,1,c,d.EditorPage,PreviewRecord).First(x=>x.Id==selected);if(Layout.Lines(m).Count*m.FontSize*1.2>m.H*Layout.Pt)return false;}return true; }
   });
   /// <summary>
   /// Scales the frame to the image's pixel aspect ratio using the smaller ratio; a 60×40 mm frame
@@ -1179,8 +1179,8 @@ namespace VectorForms
    var dialog = new System.Windows.Controls.PrintDialog { UserPageRangeEnabled = true };
   // The media size is requested in 1/96-inch units (mm × 96/25.4) with the short side as width,
   // and orientation is set separately; a 297×210 mm sheet asks for 793.7×1122.5 units, Landscape.
-  dialog.PrintTicket.PageMediaSize = new PageMediaSize(Math.Min(d.SheetWidth, d.SheetHeight) * 3.779527559,
-   Math.Max(d.SheetWidth, d.SheetHeight) * 3.779527559);
+  dialog.PrintTicket.PageMediaSize = new PageMediaSize(Math.Min(d.SheetWidth, d.SheetHeight) * Layout.Dip,
+   Math.Max(d.SheetWidth, d.SheetHeight) * Layout.Dip);
   dialog.PrintTicket.PageOrientation = d.SheetWidth > d.SheetHeight ? System.Printing.PageOrientation.Landscape : System.Printing.PageOrientation.Portrait;
    if (dialog.ShowDialog() != true) return;
    // Unregistered output must use one driver copy; named copies come from the Copies tab instead.
@@ -1189,12 +1189,12 @@ namespace VectorForms
    var capabilities = dialog.PrintQueue.GetPrintCapabilities(dialog.PrintTicket);
    // Falls back to the document's sheet size when the driver reports no media size, and swaps the
    // sides for landscape before comparing.
-   double sheetWidth = dialog.PrintTicket.PageMediaSize?.Width ?? d.SheetWidth * 3.779527559,
-    sheetHeight = dialog.PrintTicket.PageMediaSize?.Height ?? d.SheetHeight * 3.779527559;
+   double sheetWidth = dialog.PrintTicket.PageMediaSize?.Width ?? d.SheetWidth * Layout.Dip,
+    sheetHeight = dialog.PrintTicket.PageMediaSize?.Height ?? d.SheetHeight * Layout.Dip;
    if (dialog.PrintTicket.PageOrientation == System.Printing.PageOrientation.Landscape)
     (sheetHeight, sheetWidth) = (sheetWidth, sheetHeight);
    // The chosen stock must match within 3 units, about 0.8 mm, on each side.
-   if (Math.Abs(sheetWidth - d.SheetWidth * 3.779527559) > 3 || Math.Abs(sheetHeight - d.SheetHeight * 3.779527559) > 3)
+   if (Math.Abs(sheetWidth - d.SheetWidth * Layout.Dip) > 3 || Math.Abs(sheetHeight - d.SheetHeight * Layout.Dip) > 3)
     throw new InvalidDataException("Select the matching sheet dimensions and orientation in printer settings. Check the Production tab and preview for the expected size.");
    // The imageable origins are in 1/96-inch units and are converted to mm for the message (x / 96
    // × 25.4).
@@ -1323,12 +1323,12 @@ namespace VectorForms
   /// screen pixels in mm at the current zoom (zoom 2 → 4 / (3.78 × 2) ≈ 0.53 mm).
   /// </summary>
   private Element? HitMm(Point p)=>Doc.Elements.AsEnumerable().Reverse()
-   .FirstOrDefault(e=>!e.Locked && SelectionGeometry.Hit(e,p,4/(3.779527559*zoom.Value)));
+   .FirstOrDefault(e=>!e.Locked && SelectionGeometry.Hit(e,p,4/(Layout.Dip*zoom.Value)));
   private string? HitHandle(Point p)
   {
    var bounds=SelectionGeometry.Bounds(SelectedElements()); if(bounds.IsEmpty) return null;
    // Handles use a 6-pixel screen tolerance converted to mm the same way.
-   double tolerance=6/(3.779527559*zoom.Value);
+   double tolerance=6/(Layout.Dip*zoom.Value);
    return SelectionGeometry.Handles.FirstOrDefault(h=>(SelectionGeometry.Handle(bounds,h)-p).Length<=tolerance);
   }
   internal void BeginSelectionGesture(Point p,bool additive)
@@ -1413,7 +1413,7 @@ namespace VectorForms
     }
     // Movement under 2 screen pixels is ignored so a plain click never commits; at zoom 1 a 0.5 mm
     // drift is about 1.9 px and is dropped.
-    if((p-gestureStart).Length*3.779527559*zoom.Value>2)ApplySelectionGeometry(GestureCandidate(p));
+    if((p-gestureStart).Length*Layout.Dip*zoom.Value>2)ApplySelectionGeometry(GestureCandidate(p));
    }
    finally
    {
@@ -1482,7 +1482,7 @@ namespace VectorForms
   /// <summary>
   /// Converts device-independent pixels to mm at 96 per inch (96 / 25.4 ≈ 3.78 per mm).
   /// </summary>
-  private static Point ToMm(Point p)=>new(p.X/(96/25.4),p.Y/(96/25.4));
+  private static Point ToMm(Point p)=>new(p.X/Layout.Dip,p.Y/Layout.Dip);
   private void PointerDown(object sender, MouseButtonEventArgs e)
   {
    if (busy) return;
@@ -1490,7 +1490,7 @@ namespace VectorForms
    // Tool indexes: 0 select, 1 line, 2 box, 3 text. Select starts a gesture, with Shift making it
    // additive.
    if (tool.SelectedIndex == 0) BeginSelectionGesture(ToMm(position),(Keyboard.Modifiers&ModifierKeys.Shift)!=0);
-   else if (tool.SelectedIndex == 3) { Safe(() => Add(Templates.Text("Your text", Math.Clamp(position.X / (96/25.4), 0, Doc.Width - 50), Math.Clamp(position.Y / (96/25.4), 0, Doc.Height - 10), 50, 10, 10, false))); return; }
+   else if (tool.SelectedIndex == 3) { Safe(() => Add(Templates.Text("Your text", Math.Clamp(position.X / Layout.Dip, 0, Doc.Width - 50), Math.Clamp(position.Y / Layout.Dip, 0, Doc.Height - 10), 50, 10, 10, false))); return; }
    else start = position;
    // Capturing the mouse keeps move and release events arriving when the pointer leaves the
    // canvas.
@@ -1519,9 +1519,9 @@ namespace VectorForms
     // corners, clamped to the page, and its size is cut to the space that remains.
     if (tool.SelectedIndex is 1 or 2 && (a - b).Length > 3)
     {
-     double x=Math.Clamp(Math.Min(a.X,b.X)/(96/25.4),0,Doc.Width),y=Math.Clamp(Math.Min(a.Y,b.Y)/(96/25.4),0,Doc.Height);
+     double x=Math.Clamp(Math.Min(a.X,b.X)/Layout.Dip,0,Doc.Width),y=Math.Clamp(Math.Min(a.Y,b.Y)/Layout.Dip,0,Doc.Height);
      Add(new Element{Kind=tool.SelectedIndex==1?"Line":"Box",Text=tool.SelectedIndex==1?"Line":"Box",X=x,Y=y,
-      W=Math.Min(Doc.Width-x,Math.Abs(a.X-b.X)/(96/25.4)),H=Math.Min(Doc.Height-y,Math.Abs(a.Y-b.Y)/(96/25.4))});
+      W=Math.Min(Doc.Width-x,Math.Abs(a.X-b.X)/Layout.Dip),H=Math.Min(Doc.Height-y,Math.Abs(a.Y-b.Y)/Layout.Dip)});
     }
    });
   }

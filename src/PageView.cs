@@ -18,7 +18,7 @@ public sealed class PageView : FrameworkElement
     /// <summary>
     /// Converts millimetres to WPF units, so a 210 mm page becomes about 793.7 units wide.
     /// </summary>
-    const double MmToWpfPixelScale = 3.7795275590551185;
+    const double MmToWpfPixelScale = Layout.Dip;
     public List<Mark> Marks { get; set; } = new();
     public double PageWidth { get; set; } = 210;
     public double PageHeight { get; set; } = 297;
