@@ -181,7 +181,7 @@ namespace VectorForms
   /// Control, feature name and base tooltip for each feature-gated control. RefreshFeatureAccess
   /// enables or disables each entry and adds the requirement to its tooltip.
   /// </summary>
-  private readonly List<(Control, string, string)> featureControls = new();
+  private readonly List<(Control Control, string Feature, string Tip)> featureControls = new();
   /// <summary>
   /// Production fields; the collection stays empty until BuildWorkflows runs, and several methods
   /// use that emptiness as a "not built yet" guard.
@@ -239,11 +239,11 @@ namespace VectorForms
    var formTab = PanelTab(tabs, "Form");
    Heading(formTab, "START FROM A TEMPLATE");
    var specification = new TextBox { Text = "60 horizontal lines and 4 vertical lines", TextWrapping = TextWrapping.Wrap, ToolTip = "Specification for the custom grid template." };
-   var templates = new (string, Func<FormDocument>)[] { ("Invoice · blank / calculated", Templates.Invoice), ("Order form · four copies", Templates.Order), ("Stock count · 60-line grid", Templates.GridExample), ("Order book · eight named copies", Templates.CopySetExample), ("Quotation", BusinessTemplates.Quotation), ("Delivery note · two copies", BusinessTemplates.Delivery), ("Job sheet · two copies", BusinessTemplates.JobSheet), ("Custom grid · from the specification below", () => Templates.FromSpecification(specification.Text)) };
+   var templates = new (string Label, Func<FormDocument> Create)[] { ("Invoice · blank / calculated", Templates.Invoice), ("Order form · four copies", Templates.Order), ("Stock count · 60-line grid", Templates.GridExample), ("Order book · eight named copies", Templates.CopySetExample), ("Quotation", BusinessTemplates.Quotation), ("Delivery note · two copies", BusinessTemplates.Delivery), ("Job sheet · two copies", BusinessTemplates.JobSheet), ("Custom grid · from the specification below", () => Templates.FromSpecification(specification.Text)) };
    foreach (var (label, _) in templates) example.Items.Add(label);
    // The picker clears after each choice, so choosing the same template again loads it again and
    // a refused or cancelled choice is not left showing.
-   example.SelectionChanged += (_, _) => { if (example.SelectedIndex < 0) return; var chosen = templates[example.SelectedIndex].Item2; Dispatcher.InvokeAsync(() => example.SelectedIndex = -1); Safe(() => LoadDocument(PrepareExample(chosen()), null)); };
+   example.SelectionChanged += (_, _) => { if (example.SelectedIndex < 0) return; var chosen = templates[example.SelectedIndex].Create; Dispatcher.InvokeAsync(() => example.SelectedIndex = -1); Safe(() => LoadDocument(PrepareExample(chosen()), null)); };
    formTab.Children.Add(example); formTab.Children.Add(specification);
    Heading(formTab, "FORM DETAILS");
    foreach (var (key, label) in new[] { ("Name", "Form name"), ("Code", "Form code"), ("Width", "Page width (mm)"), ("Height", "Page height (mm)"), ("Tax", "Tax (%)") }) Field(formTab, form, key, label, "");
@@ -545,9 +545,9 @@ namespace VectorForms
     // taken.
     var snapshot=Dispatcher.Invoke(()=>{
      if(liveHost is null) throw new InvalidOperationException("Live access disabled.");
-     return (Store.Clone(Doc),History.Revision,LiveInstance,PendingLiveDraft());});
-    List<string> findings=RunSta(()=>Layout.Findings(snapshot.Item1));
-    return new{instance=snapshot.Item3,revision=snapshot.Item2,pendingDraft=snapshot.Item4,findings};
+     return (Document:Store.Clone(Doc),History.Revision,LiveInstance,Draft:PendingLiveDraft());});
+    List<string> findings=RunSta(()=>Layout.Findings(snapshot.Document));
+    return new{instance=snapshot.LiveInstance,revision=snapshot.Revision,pendingDraft=snapshot.Draft,findings};
    }
    // Save and export do their own dispatching, because the file is written off the UI thread.
    if (name=="save"||name=="export_pdf") return LiveOutput(name,args);
@@ -710,7 +710,7 @@ namespace VectorForms
     outputCancel.CancelAfter(TimeSpan.FromSeconds(65));
     cancel.Visibility=Visibility.Visible;progress.IsIndeterminate=true;
     SetStatus("AI / MCP · "+name+" from revision "+History.Revision+"…");
-    return(Store.Clone(Doc),History.Revision,LiveInstance,target,outputCancel.Token);
+    return(Document:Store.Clone(Doc),History.Revision,LiveInstance,Target:target,outputCancel.Token);
    });
    try
    {
@@ -718,15 +718,15 @@ namespace VectorForms
     // free and shows the indeterminate progress bar.
     RunSta(()=>{
      // A save checks for cancellation only before it starts writing.
-     if(name=="save"){snapshot.Token.ThrowIfCancellationRequested();Store.Save(snapshot.Item4,snapshot.Item1);}
-     else Layout.Pdf(snapshot.Item4,snapshot.Item1,null,snapshot.Token);
+     if(name=="save"){snapshot.Token.ThrowIfCancellationRequested();Store.Save(snapshot.Target,snapshot.Document);}
+     else Layout.Pdf(snapshot.Target,snapshot.Document,null,snapshot.Token);
      return true;
     });
-    return Dispatcher.Invoke(()=>{object response=new{instance=snapshot.Item3,revision=snapshot.Item2,path=snapshot.Item4,status=name=="save"?"Saved a copy of the visible document":"PDF saved; no printer job submitted"};
+    return Dispatcher.Invoke(()=>{object response=new{instance=snapshot.LiveInstance,revision=snapshot.Revision,path=snapshot.Target,status=name=="save"?"Saved a copy of the visible document":"PDF saved; no printer job submitted"};
      // A receipt is stored only after success, so a failed or cancelled request can be retried
      // with the same requestId.
-     liveReceipts[key]=(fingerprint,response);lastOutput=snapshot.Item4;
-     SetStatus("AI / MCP · "+(name=="save"?"Editable copy saved: ":"PDF saved: ")+snapshot.Item4);
+     liveReceipts[key]=(fingerprint,response);lastOutput=snapshot.Target;
+     SetStatus("AI / MCP · "+(name=="save"?"Editable copy saved: ":"PDF saved: ")+snapshot.Target);
      lastLiveCall = DateTime.Now.ToString("HH:mm:ss") + " · " + name;
      aiSetupNote = "";
      UpdateLiveStatus();
@@ -1821,7 +1821,7 @@ namespace VectorForms
   {
    // The inspector is rebuilt on every selection change, so earlier font entries are removed
    // first; otherwise featureControls would keep growing with discarded controls.
-   featureControls.RemoveAll(x=>x.Item1.Tag?.ToString()=="property-feature");
+   featureControls.RemoveAll(x=>x.Control.Tag?.ToString()=="property-feature");
    var font=new ComboBox{ItemsSource=Production.Fonts,SelectedItem=e.FontFamily,IsEditable=true,Text=e.FontFamily,MinHeight=28,Tag="property-feature"};
    Heading(properties,"FONT AND OBJECT ACCESS");properties.Children.Add(font);Gate(font,"Fonts","Select an installed font. Missing fonts are reported before output.");
    // The font box's Text is applied, so typed family names are accepted as well as listed ones.

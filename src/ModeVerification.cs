@@ -137,9 +137,9 @@ public static class ModeVerification
         }
         var full=Templates.Invoice();full.CropMarks=true;
         Throws(full.Validate,"crop marks on a full-size same-size sheet are rejected instead of shrinking the form");
-        // At SRA3 size an A4 form fits inside the marked stock. The first value from Placement is
+        // At SRA3 size an A4 form fits inside the marked stock. The scale from Placement is
         // expected to be 1, meaning the form is placed without scaling.
-        full.SheetWidth=320;full.SheetHeight=450;full.Validate();Check(Layout.Placement(full,0,0).Item1==1,"A4 finished form remains actual size inside marked SRA3 stock");
+        full.SheetWidth=320;full.SheetHeight=450;full.Validate();Check(Layout.Placement(full,0,0).Scale==1,"A4 finished form remains actual size inside marked SRA3 stock");
         // Setting Count to 1 keeps this sample PDF to a single form.
         full.Numbering.Count=1;
         Layout.Pdf(Path.Combine(folder,"sra3-actual-size-crop.pdf"),full);

@@ -82,7 +82,7 @@ public static class Production
         d.RecordHeaders = t.Headers.ToList();
         // Each row becomes a dictionary keyed by header with ordinal comparison, paired with its
         // values by column position.
-        d.Records = t.Rows.Select(r => t.Headers.Select((h, i) => (h, r[i])).ToDictionary(x => x.h, x => x.Item2, StringComparer.Ordinal)).ToList();
+        d.Records = t.Rows.Select(r => t.Headers.Select((h, i) => (Header: h, Value: r[i])).ToDictionary(x => x.Header, x => x.Value, StringComparer.Ordinal)).ToList();
         d.UseRecords = true;
         // Count is clamped so the run does not start out needing more records than were imported.
         d.Numbering.Count = Math.Min(d.Numbering.Count, t.Rows.Count);
