@@ -250,9 +250,9 @@ public static class Layout
 		readonly Dictionary<string, (MemoryStream Stream, PdfSharp.Drawing.XImage Image)> images = new(StringComparer.Ordinal);
 		public PdfSharp.Drawing.XPdfForm Pdf(Mark m)
 		{
-			if (!pdf.TryGetValue(m.PdfData!, out var pages)) pdf[m.PdfData!] = pages = new Dictionary<int,(MemoryStream,PdfSharp.Drawing.XPdfForm)>();
+			if (!pdf.TryGetValue(m.PdfData, out var pages)) pdf[m.PdfData] = pages = new Dictionary<int,(MemoryStream,PdfSharp.Drawing.XPdfForm)>();
 			if (!pages.TryGetValue(m.PdfPage, out var asset)) {
-				var stream = new MemoryStream(Convert.FromBase64String(m.PdfData!));
+				var stream = new MemoryStream(Convert.FromBase64String(m.PdfData));
 				// XPdfForm page numbers are one-based, while PdfPage is zero-based.
 				var form = PdfSharp.Drawing.XPdfForm.FromStream(stream); form.PageNumber = m.PdfPage + 1;
 				asset = pages[m.PdfPage] = (stream, form);
@@ -263,7 +263,7 @@ public static class Layout
 		{
 			var key = m.ImageData + "|" + m.Opacity.ToString(System.Globalization.CultureInfo.InvariantCulture);
 			if (!images.TryGetValue(key, out var asset)) {
-				var stream = new MemoryStream(Images.Png(m.ImageData!, m.Opacity));
+				var stream = new MemoryStream(Images.Png(m.ImageData, m.Opacity));
 				var image = PdfSharp.Drawing.XImage.FromStream(stream);
 				asset = images[key] = (stream, image);
 			}
@@ -297,7 +297,7 @@ public static class Layout
 		if (m.Kind == "Line") g.DrawLine(pen, x,y,x+w,y+h);
 		else if (m.Kind == "Box") g.DrawRectangle(pen, x,y,w,h);
 		else if (m.Kind == "Pdf") g.DrawImage(assets.Pdf(m), x,y,w,h);
-		else if ((m.Kind is "Image"))
+		else if (m.Kind is "Image")
 		{
 			g.DrawImage(assets.Image(m), x,y,w,h);
 		}

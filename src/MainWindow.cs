@@ -691,7 +691,7 @@ namespace VectorForms
   {
    // requestId is required and must be 1–100 characters long; it is the idempotency key for this
    // save or export.
-   var requestElement=args.GetProperty("requestId"); string key = requestElement.GetString() ?? "";
+   string key = args.GetProperty("requestId").GetString() ?? "";
    if (key.Length < 1 || key.Length > 100) throw new InvalidDataException("Use a requestId of 1–100 characters.");
    // The fingerprint uses the raw argument text, so a retry must repeat the request byte for byte;
    // the same JSON with different spacing or key order counts as another request.
@@ -1616,7 +1616,7 @@ namespace VectorForms
    panel.Children.Add(new TextBlock{Text="Usage mode  ",FontWeight=FontWeights.Bold,VerticalAlignment=VerticalAlignment.Center});
    panel.Children.Add(experienceChoice);horizontal.Children.Add(modeDescription);
    var modesMenu=Menu(menu,"Modes");
-   foreach(Experience mode in Enum.GetValues<Experience>()){var value=mode;Item(modesMenu,FeatureAccess.Label(mode),()=>SetUsageMode(value));}
+   foreach(Experience mode in Enum.GetValues<Experience>())Item(modesMenu,FeatureAccess.Label(mode),()=>SetUsageMode(mode));
    Item(modesMenu,"Save this mode as my startup choice",SaveUsageMode);
    Item(modesMenu,"Mode and licence explanation",()=>Tell("All four interfaces remain visible/selectable. Interface choice changes guidance, never the document or licence. Tools outside a signed edition are greyed out with a reason. Active trials and existing full licences retain full tools. Unregistered use retains the agreed 1–100 numbers and eight named copies. New paid edition claims require server provisioning; this build changes no live pricing or service."));
 

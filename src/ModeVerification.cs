@@ -215,7 +215,7 @@ public static class ModeVerification
         w.SetUsageMode(Experience.Easy,false);Capture(w,Path.Combine(folder,"public-mode-easy.png"));
         w.SetUsageMode(Experience.ProPlus,true);Capture(w,Path.Combine(folder,"public-mode-proplus.png"));
         // Finds the icon button by its automation name and compares its Tag with a fixed address.
-        Check((Find<Button>(w).Single(b=>AutomationProperties.GetName(b)=="Bradelin website")).Tag?.ToString()=="https://bradelin.co.uk/software/",
+        Check(Find<Button>(w).Single(b=>AutomationProperties.GetName(b)=="Bradelin website").Tag?.ToString()=="https://bradelin.co.uk/software/",
             "program icon has the correct Bradelin website link");
         Check(File.Exists(Path.Combine(Program.Root,"Settings","usage-mode.json")),"explicit startup mode preference is saved separately from the document");
 

@@ -103,7 +103,7 @@ public static class SelectionGeometry
     }
     public static List<Element> Move(IEnumerable<Element> source,double dx,double dy,double pageWidth,double pageHeight)
     {
-        var s=source.ToList();if(s.Any(e=>e.Locked))throw new InvalidDataException($"Unlock the selected objects in Properties before moving or resizing them.");var b=Bounds(s);if(b.IsEmpty)return new();
+        var s=source.ToList();if(s.Any(e=>e.Locked))throw new InvalidDataException("Unlock the selected objects in Properties before moving or resizing them.");var b=Bounds(s);if(b.IsEmpty)return new();
         // Keeps the whole selection on the page: with bounds 5..200 on a 210 mm page, dx is
         // limited to -5..10.
         dx=Math.Clamp(dx,-b.Left,pageWidth-b.Right);dy=Math.Clamp(dy,-b.Top,pageHeight-b.Bottom);
