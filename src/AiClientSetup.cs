@@ -31,11 +31,11 @@ public static class AiClientSetup
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         byte[] original = File.Exists(path) ? File.ReadAllBytes(path) : [];
         string text = Encoding.UTF8.GetString(original);
-        // Alt quotes both values, so paths with spaces or backslashes stay one string value.
+        // Quote wraps both values in quotes, so paths with spaces or backslashes stay one value.
         string section =
             "[mcp_servers.vector_forms]\n" +
-            "command = " + Alt(executable) + "\n" +
-            "args = [\"--mcp\", \"--live\", \"--session\", " + Alt(session) + "]\n" +
+            "command = " + Quote(executable) + "\n" +
+            "args = [\"--mcp\", \"--live\", \"--session\", " + Quote(session) + "]\n" +
             "startup_timeout_sec = 15\n" +
             "tool_timeout_sec = 90\n";
         // Multiline and singleline mode: the match runs from the table header at a line start,
@@ -79,5 +79,5 @@ public static class AiClientSetup
     /// <summary>
     /// JSON serialization yields a double-quoted, escaped string for the table value.
     /// </summary>
-    internal static string Alt(string s) => JsonSerializer.Serialize(s);
+    internal static string Quote(string s) => JsonSerializer.Serialize(s);
 }

@@ -32,24 +32,22 @@ public static class Finishing
         if (d.CropMarks)
             foreach (var s in all)
             {
-                var (p, ox, oy) = Layout.Placement(d, s.Column, s.Row);
-                var l = ox;
-                var t = oy;
-                // Placement returns a scale p and the form's origin, so the right and bottom edges
-                // are the size times p.
-                var r = l + d.Width * p;
-                var b = t + d.Height * p;
+                var (scale, l, t) = Layout.Placement(d, s.Column, s.Row);
+                // Placement returns a scale and the form's origin, so the right and bottom edges
+                // are the size times the scale.
+                var r = l + d.Width * scale;
+                var b = t + d.Height * scale;
                 var length = d.MarkLength;
                 var o = d.MarkOffset;
-                var p0 = "@crop:" + s.Index;
+                var prefix = "@crop:" + s.Index;
                 // Each corner gets one horizontal and one vertical rule, each starting o away from
                 // the form's edge. For example, l=10, o=2 and length=3 give a horizontal rule from
                 // 5 to 8.
                 result.AddRange([
-                    Rule(p0 + "a", l - o - length, t, length, 0, d.MarkStroke), Rule(p0 + "b", l, t - o - length, 0, length, d.MarkStroke),
-                    Rule(p0 + "c", r + o, t, length, 0, d.MarkStroke), Rule(p0 + "d", r, t - o - length, 0, length, d.MarkStroke),
-                    Rule(p0 + "e", l - o - length, b, length, 0, d.MarkStroke), Rule(p0 + "f", l, b + o, 0, length, d.MarkStroke),
-                    Rule(p0 + "g", r + o, b, length, 0, d.MarkStroke), Rule(p0 + "h", r, b + o, 0, length, d.MarkStroke),
+                    Rule(prefix + "a", l - o - length, t, length, 0, d.MarkStroke), Rule(prefix + "b", l, t - o - length, 0, length, d.MarkStroke),
+                    Rule(prefix + "c", r + o, t, length, 0, d.MarkStroke), Rule(prefix + "d", r, t - o - length, 0, length, d.MarkStroke),
+                    Rule(prefix + "e", l - o - length, b, length, 0, d.MarkStroke), Rule(prefix + "f", l, b + o, 0, length, d.MarkStroke),
+                    Rule(prefix + "g", r + o, b, length, 0, d.MarkStroke), Rule(prefix + "h", r, b + o, 0, length, d.MarkStroke),
                 ]);
             }
         if (d.RegistrationMarks)

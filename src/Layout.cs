@@ -151,7 +151,7 @@ public static class Layout
 	{
 		d.Validate();
 		var findings = new List<string>();
-		var generatedCodes = new HashSet<(string Kind, string Text, double Width, double Height, double FontSize, bool Bold, string Font)>();
+		var checkedMarks = new HashSet<(string Kind, string Text, double Width, double Height, double FontSize, bool Bold, string Font)>();
 		var itemIndexes = d.AllElements.SelectMany(e => System.Text.RegularExpressions.Regex.Matches(e.Text, @"\{item:(\d+):").Select(m => int.Parse(m.Groups[1].Value))).ToList();
 		// The highest item index plus one is the number of item rows: placeholders 0 to 4 give 5
 		// rows, so 7 items are reported.
@@ -172,7 +172,7 @@ public static class Layout
 			{
 				// Identical resolved marks give identical results, so each combination is measured
 				// or checked only once across all slots.
-				if (!generatedCodes.Add((m.Kind, m.Text, m.W, m.H, m.FontSize, m.Bold, m.FontFamily))) continue;
+				if (!checkedMarks.Add((m.Kind, m.Text, m.W, m.H, m.FontSize, m.Bold, m.FontFamily))) continue;
 				if (m.Kind == "Text")
 				{
 					// A resolved name that differs from the requested name means the requested

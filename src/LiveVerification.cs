@@ -86,7 +86,7 @@ public static class LiveVerification
                 int counter = 0;
                 // Sends one JSON-RPC request and reads exactly one response line, so calls must be
                 // strictly sequential; ids count up from 1 and each response must echo its own id.
-                async Task<JsonElement> S(string method, object? parameters = null)
+                async Task<JsonElement> Send(string method, object? parameters = null)
                 {
                     int id = ++counter;
                     // Newlines are replaced with spaces so each request takes exactly one line,
@@ -106,17 +106,17 @@ public static class LiveVerification
                 // instead.
                 async Task<JsonElement> Tool(string name, object? args = null, bool denied = false)
                 {
-                    var result = await S("tools/call", new { name, arguments = args ?? new { } });
+                    var result = await Send("tools/call", new { name, arguments = args ?? new { } });
                     if (denied) { Assert(result.GetProperty("isError").GetBoolean(), name + " rejected safely"); return result; }
                     if (result.GetProperty("isError").GetBoolean()) throw new Exception(result.GetProperty("content")[0].GetProperty("text").GetString());
                     using var d = JsonDocument.Parse(result.GetProperty("content")[0].GetProperty("text").GetString()!);
                     return d.RootElement.Clone();
                 }
 
-                var init = await S("initialize", new { protocolVersion = "2024-11-05", capabilities = new { }, clientInfo = new { name = "live-verifier", version = "1" } });
+                var init = await Send("initialize", new { protocolVersion = "2024-11-05", capabilities = new { }, clientInfo = new { name = "live-verifier", version = "1" } });
                 // Checks that the proxy answers initialize with its server version string.
                 Assert(init.GetProperty("serverInfo").GetProperty("version").GetString() == Program.Version, "real stdio proxy initializes");
-                var tools = await S("tools/list");
+                var tools = await Send("tools/list");
                 Assert(tools.GetProperty("tools").GetArrayLength() == 11, "eleven implemented live tools advertised");
 
                 var inspect = await Tool("inspect");

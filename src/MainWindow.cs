@@ -1198,12 +1198,12 @@ namespace VectorForms
     throw new InvalidDataException("Select the matching sheet dimensions and orientation in printer settings. Check the Production tab and preview for the expected size.");
    // The imageable origins are in 1/96-inch units and are converted to mm for the message (x / 96
    // × 25.4).
-   double available = capabilities.PageImageableArea?.OriginWidth ?? 0,
-    origin = capabilities.PageImageableArea?.OriginHeight ?? 0;
+   double originX = capabilities.PageImageableArea?.OriginWidth ?? 0,
+    originY = capabilities.PageImageableArea?.OriginHeight ?? 0;
    // Cancelling this summary returns without submitting anything.
-   if (ReviewInteraction.Show(this, $"Submit {d.Numbering.Values().Count / d.Numbering.Repeat:N0} distinct forms × {d.Numbering.Repeat} named copies ({d.Numbering.Values().Count:N0} impressions) at the previewed design scale to {dialog.PrintQueue.Name}?\n{d.SheetWidth:0.#} × {d.SheetHeight:0.#} mm output sheet; actual-size page output. Driver clipping margins start at {available / 96 * 25.4:F1} mm left, {origin / 96 * 25.4:F1} mm top. Check your form fits those margins. Copies/trays/duplex follow your driver settings.\nThis submits to the Windows queue; physical completion is not confirmed.",
+   if (ReviewInteraction.Show(this, $"Submit {d.Numbering.Values().Count / d.Numbering.Repeat:N0} distinct forms × {d.Numbering.Repeat} named copies ({d.Numbering.Values().Count:N0} impressions) at the previewed design scale to {dialog.PrintQueue.Name}?\n{d.SheetWidth:0.#} × {d.SheetHeight:0.#} mm output sheet; actual-size page output. Driver clipping margins start at {originX / 96 * 25.4:F1} mm left, {originY / 96 * 25.4:F1} mm top. Check your form fits those margins. Copies/trays/duplex follow your driver settings.\nThis submits to the Windows queue; physical completion is not confirmed.",
     "Review printer submission", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
-   var pages = new FormPaginator(d, dialog, available, origin);
+   var pages = new FormPaginator(d, dialog, originX, originY);
    dialog.PrintDocument(pages, d.Name); SetStatus("Submitted to the Windows printer queue. Physical printing is unconfirmed; cancel submitted work in that queue if needed.");
   }
 
@@ -1707,11 +1707,11 @@ namespace VectorForms
    // Page 0 is the main form; page i ≥ 1 takes its name from ExtraPages[i − 1].
    designPage.ItemsSource=Enumerable.Range(0,Doc.PageCount).Select(i=>i==0?"1 · Main form":$"{i+1} · {Doc.ExtraPages[i-1].Name}").ToArray();
    designPage.SelectedIndex=Doc.EditorPage;
-   int records=Math.Max(0,recordPreview.SelectedIndex);
+   int record=Math.Max(0,recordPreview.SelectedIndex);
    recordPreview.ItemsSource=Enumerable.Range(0,Doc.Records.Count).Select(i=>$"Record {i+1} · "+string.Join(" · ",Doc.Records[i].Values.Take(2))).ToArray();
    // The previous preview record is kept when possible and clamped to the new count; with no
    // records the index is -1.
-   recordPreview.SelectedIndex=Doc.Records.Count==0?-1:Math.Min(records,Doc.Records.Count-1);
+   recordPreview.SelectedIndex=Doc.Records.Count==0?-1:Math.Min(record,Doc.Records.Count-1);
    // Output uses one record per distinct form, so the count shown is values divided by Repeat.
    recordsSummary.Text=$"{Doc.Records.Count:N0} records · {Doc.RecordHeaders.Count} columns\nOutput uses the first {Doc.Numbering.Values().Count/Doc.Numbering.Repeat:N0} records when enabled.";
    RefreshFeatureAccess();

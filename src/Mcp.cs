@@ -18,7 +18,7 @@ public static class Mcp
         var folder = Path.GetFullPath(args[i+1]);
         // FileShare.None makes a second server on the same folder fail to open the lock, and the
         // using keeps it held until Run returns.
-        using var mutex=new FileStream(Path.Combine(folder,".session.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
+        using var sessionLock=new FileStream(Path.Combine(folder,".session.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
         var session = new AutomationSession(folder); using var input = new StreamReader(Console.OpenStandardInput()); using var output = new StreamWriter(Console.OpenStandardOutput()){AutoFlush=true};
         string? line;
         while ((line = input.ReadLine()) is not null) {

@@ -57,13 +57,13 @@ public sealed class Sequence
             stop=endNumber;
         }
         var result=new List<string>();
-        // n counts distinct numbers emitted and n2 counts steps; each step either emits or lands
-        // on a distinct skipped value, so Count plus skips plus one bounds the loop.
-        for(int n=0,n2=0;n<Count;)
+        // n counts distinct numbers emitted and steps counts the steps taken; each step either emits
+        // or lands on a distinct skipped value, so Count plus skips plus one bounds the loop.
+        for(int n=0,steps=0;n<Count;)
         {
             // Descending runs stop before going below zero; either direction stops once past End.
             if(current<0)break;if(stop is not null&&(Descending?current<stop:current>stop))break;
-            if(++n2>Count+skipped.Count+1)throw new InvalidDataException("Sequence could not advance. Check skipped numbers.");
+            if(++steps>Count+skipped.Count+1)throw new InvalidDataException("Sequence could not advance. Check skipped numbers.");
             if(!skipped.Contains(current)){
                 if(current.ToString().Length>30)throw new InvalidDataException("Sequence exceeds 30 digits.");
                 // Example: Start 8, Step 2, Digits 3, Prefix A, Repeat 2 yields A008, A008, A010,

@@ -33,9 +33,9 @@ public static class Production
     {
         // One numbering value per card. Each run of Repeat consecutive cards shares one source
         // sheet and one record.
-        var cell = d.Numbering.Values();
+        var values = d.Numbering.Values();
         // checked makes an overflowing count throw instead of wrapping past the 10,000 limit.
-        int sourceSheets = cell.Count / d.Numbering.Repeat, totalUniqueForms = checked(cell.Count * d.PageCount);
+        int sourceSheets = values.Count / d.Numbering.Repeat, totalUniqueForms = checked(values.Count * d.PageCount);
         if (totalUniqueForms > 10000) throw new InvalidDataException("This job exceeds 10,000 form pages. Reduce unique forms, copies or design pages.");
         // Cards are grouped by Repeat, so with 12 values and Repeat 3 the run needs 4 records.
         if (d.UseRecords && sourceSheets > d.Records.Count) throw new InvalidDataException($"This run needs {sourceSheets} data records but only {d.Records.Count} are supplied. Reduce Count or import more records.");
@@ -58,7 +58,7 @@ public static class Production
             // right.
             int col = d.Numbering.DownFirst ? p / d.Numbering.Rows : p % d.Numbering.Columns;
             int row = d.Numbering.DownFirst ? p % d.Numbering.Rows : p / d.Numbering.Columns;
-            s.Add(new(sh, col, row, uf, cell[card], card % d.Numbering.Repeat, page, card / d.Numbering.Repeat));
+            s.Add(new(sh, col, row, uf, values[card], card % d.Numbering.Repeat, page, card / d.Numbering.Repeat));
         }
         return s;
     }

@@ -40,11 +40,11 @@ public static class ReleaseVerification
         using var api=System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory,"API-TOOLS.json")));
         // The schema file must have ok set to true and exactly eleven entries in tools.
         Assert(api.RootElement.GetProperty("ok").GetBoolean() && api.RootElement.GetProperty("tools").GetArrayLength()==11,"generated public schemas contain all eleven implemented tools");
-        var settings=Find<MenuItem>(window).ToArray(); Assert(settings.Any(m=>m.Header?.ToString()=="Developer API & integrations"),"developer reference is reachable through Help");
+        var menuItems=Find<MenuItem>(window).ToArray(); Assert(menuItems.Any(m=>m.Header?.ToString()=="Developer API & integrations"),"developer reference is reachable through Help");
         foreach (var (label,title,needle) in new[]{("API reference","Developer API reference","expectedRevision"),("Tool schemas (JSON)","API tool schemas","edit_elements"),("Desktop AI prompt examples","Desktop AI prompt examples","EXAMPLE 3")}) {
             // Raising ClickEvent directly runs the menu handler without pointer input. The opened
             // window is then found by its exact title.
-            settings.Single(m=>m.Header?.ToString()==label).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            menuItems.Single(m=>m.Header?.ToString()==label).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             var view=Application.Current.Windows.OfType<Window>().Single(w=>w.Title=="Vector Form Designer · "+title); view.UpdateLayout();
             Assert(view.IsVisible && Find<TextBox>(view).Any(t=>t.IsReadOnly && t.Text.Contains(needle)),label+" opens actual packaged content");
             // After resizing to 1000 by 800, at least one read-only text box must be wider than

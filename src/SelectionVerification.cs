@@ -118,14 +118,14 @@ public static class SelectionVerification
         var page = Find<PageView>(w).Single();
         // Deletion goes through the menu item's Click event rather than a window method, so the
         // menu wiring is covered too.
-        var dt = page.ContextMenu!.Items.OfType<MenuItem>().Single(i => i.Header?.ToString() == "Delete selected");
-        r = w.History.Revision; dt.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var delete = page.ContextMenu!.Items.OfType<MenuItem>().Single(i => i.Header?.ToString() == "Delete selected");
+        r = w.History.Revision; delete.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Require(w.History.Document.Elements.Count == 1 && w.History.Document.Elements[0].Id == outside.Id && w.History.Revision == r + 1, "actual context Delete removes the entire selected group once");
         Undo();
         Require(w.History.Document.Elements.Count == 4, "one Undo restores every deleted object");
         w.SetSelection(ids);
-        var cp = page.ContextMenu!.Items.OfType<MenuItem>().Single(i => i.Header?.ToString() == "Duplicate selected");
-        cp.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var duplicate = page.ContextMenu!.Items.OfType<MenuItem>().Single(i => i.Header?.ToString() == "Duplicate selected");
+        duplicate.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         // Three copies join the four originals, and the selection moves to the copies, none of
         // which share an id with the originals.
         Require(w.History.Document.Elements.Count == 7 && w.SelectedObjects.Count == 3 && !w.SelectedObjects.Any(ids.Contains), "context Duplicate creates and selects an independent copy of the whole group");

@@ -18,18 +18,18 @@ public static class UpgradeVerification
         void Check(bool good,string label){if(!good)throw new Exception(label);checks.Add("PASS "+label);}
         // Inverted check: it passes only if the action throws, and any exception type counts as
         // the expected rejection.
-        void Bad(Action a,string label){bool dc=false;try{a();}catch{dc=true;}Check(dc,label);}
+        void Bad(Action a,string label){bool thrown=false;try{a();}catch{thrown=true;}Check(thrown,label);}
         var d=Templates.Invoice();
         OutputPolicy.Normalise(d);
         d.Numbering.Count=100;d.Numbering.Repeat=8;OutputPolicy.Validate(d,false);
         // With 100 numbers and 8 copies each, the expected total is 100 × 8 = 800 values.
         Check(d.Numbering.Values().Count==800,"unregistered 100 distinct forms × eight copies accepted");
-        foreach(var (colsValue,rows) in new[]{(1,1),(2,2),(2,4),(4,4)})
+        foreach(var (columns,rows) in new[]{(1,1),(2,2),(2,4),(4,4)})
         {
-            d.Numbering.Columns=colsValue;d.Numbering.Rows=rows;OutputPolicy.Validate(d,false);
+            d.Numbering.Columns=columns;d.Numbering.Rows=rows;OutputPolicy.Validate(d,false);
             // Every layout from 1 × 1 to 4 × 4 must still yield 800 slots, so sheet arrangement
             // never changes how many forms are produced.
-            Check(Layout.Slots(d.Numbering).Count==800,$"multiple-up {colsValue} × {rows} does not reduce distinct/copy allowance");
+            Check(Layout.Slots(d.Numbering).Count==800,$"multiple-up {columns} × {rows} does not reduce distinct/copy allowance");
         }
         foreach(var bad in new Action<FormDocument>[]{x=>x.Numbering.Start="2",x=>x.Numbering.Start="01",x=>x.Numbering.Digits=4,x=>x.Numbering.Step="2",x=>x.Numbering.Count=101,x=>x.Numbering.Repeat=9,x=>x.Numbering.Skip="4",x=>x.Numbering.Prefix="A",x=>x.Numbering.Suffix="B",x=>x.Numbering.End="99",x=>x.Numbering.Descending=true})
         {
