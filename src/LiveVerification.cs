@@ -209,10 +209,10 @@ public static class LiveVerification
                 // of this selected object must not treat as an unapplied draft.
                 await Tool("add_elements", new { expectedInstance = instance, expectedRevision = revision, pageIndex = 0, elements = new[] { new Element { Kind = "Box", Text = "AI BOX", X = 10.123456, Y = 270, W = 20, H = 10 } } });
                 revision++;
-                var cursorDrafts = await Tool("inspect");
+                var afterAdd = await Tool("inspect");
                 // The new object's id is assigned on the editor side, so it is found by its unique
                 // text in a fresh inspect.
-                string addedId = cursorDrafts.GetProperty("document").GetProperty("Elements").EnumerateArray().Single(e => e.GetProperty("Text").GetString() == "AI BOX").GetProperty("Id").GetString()!;
+                string addedId = afterAdd.GetProperty("document").GetProperty("Elements").EnumerateArray().Single(e => e.GetProperty("Text").GetString() == "AI BOX").GetProperty("Id").GetString()!;
                 w.Dispatcher.Invoke(() => Assert(w.History.Document.Elements.Any(e => e.Id == addedId), "add_elements produces an actual canvas object"));
 
                 await Tool("select_objects", new { expectedInstance = instance, expectedRevision = revision, pageIndex = 0, ids = new[] { addedId } });
